@@ -42,7 +42,7 @@ namespace CalteRen
 
         static void Alert(string message) { MessageBox.Show(message, "LANDALIO Tools Setup", MessageBoxButton.OK, MessageBoxImage.Error); }
 
-        static Stream Resource(string name) { return typeof(Program).Assembly.GetManifestResourceStream(name); }
+        internal static Stream Resource(string name) { return typeof(Program).Assembly.GetManifestResourceStream(name); }
 
         public static object LoadXaml(string name) { using (var s = Resource(name)) return XamlReader.Load(s); }
 

@@ -145,7 +145,7 @@ namespace CalteRen
 
         static byte[] Read(string name)
         {
-            using (Stream s = typeof(Program).Assembly.GetManifestResourceStream(name))
+            using (Stream s = Program.Resource(name))
             using (MemoryStream m = new MemoryStream()) { s.CopyTo(m); return m.ToArray(); }
         }
 
