@@ -171,7 +171,9 @@ namespace CalteRen
         bool CheckFolder()
         {
             string folder = folderBox.Text.Trim();
-            if (folder.Length == 0 || !Path.IsPathRooted(folder))
+            // A character that no Windows path holds, or a colon past the drive, would make the
+            // path calls below throw while the user types.
+            if (folder.Length == 0 || folder.IndexOfAny(Path.GetInvalidFileNameChars().Except(@"\/:").ToArray()) >= 0 || folder.LastIndexOf(':') > 1 || !Path.IsPathRooted(folder))
             {
                 spaceText.Text = "Type or browse to a full folder path.";
                 spaceText.Foreground = (Brush)Window.FindResource("Bad");
@@ -310,7 +312,7 @@ namespace CalteRen
                     if (recoveredNote != null) doneText.Text += "\n\n" + recoveredNote;
                     Show(4);
                 }
-                catch (Exception ex) { status.Text = "The files are installed, but Nuke could not be set up: " + ex.Message; }
+                catch (Exception ex) { Show(2); status.Text = "The files are installed, but Nuke could not be set up: " + ex.Message; }
             }
             else if (copy.State == "cancelled")
             {
