@@ -74,7 +74,7 @@ namespace CalteRen
             Find<TextBlock>("WelcomeTitle").Text = "Welcome to " + title;
             Find<TextBlock>("DoneTitle").Text = title + " is installed";
             if (Installer.Package.Title.Length > 0)
-                Find<TextBlock>("WelcomeBody").Text = "One pack of " + "LANDALIO Tools, " + "Nuke plugins. It installs into the LANDALIO Tools folder and appears in Nuke under Nodes > LANDALIO. Other LANDALIO packs install into the same folder, side by side, and share one LANDALIO menu.";
+                Find<TextBlock>("WelcomeBody").Text = "One pack of LANDALIO Tools, Nuke plugins. It installs into the LANDALIO Tools folder and appears in Nuke under Nodes > LANDALIO. Other LANDALIO packs install into the same folder, side by side, and share one LANDALIO menu.";
             string eulaFile = Path.Combine(Program.ExeDir, "EULA.txt");
             Find<TextBox>("EulaBox").Text = File.Exists(eulaFile) ? File.ReadAllText(eulaFile) : "EULA.txt is missing beside the installer.";
             folderBox.Text = Installer.Existing() ?? @"C:\LANDALIO Tools";
@@ -89,7 +89,7 @@ namespace CalteRen
 
             Find<TextBlock>("Needs").Text = string.Format(
                 "Windows 10 or 11; Nuke, NukeX, Nuke Studio or Nuke Indie {0} to {1} (not Nuke Non-commercial, which allows no plug-ins); for the AI and simulation tools, an NVIDIA RTX 20, 30, 40 or 50 series card (or RTX professional) with driver {2} or newer; and {3:N0} GB of disk space.",
-                12, 16, 580d, Math.Ceiling(Installer.Package.Installed / 1e9));
+                12, 16, 580, Math.Ceiling(Installer.Package.Installed / 1e9));
 
             // The chip only drives the button while the licence page is showing; on other pages
             // Show decides the button state.
@@ -134,7 +134,7 @@ namespace CalteRen
                 // The bar counts to 1000, so 420 is 42%; with 5 GB installed the line reads 2.1 of
                 // 5.0 GB.
                 bar.Value = 420;
-                double b = (double)Installer.Package.Installed;
+                double b = Installer.Package.Installed;
                 copyLine.Text = string.Format("{0:N1} of {1:N1} GB  (42%)", b * 0.42 / 1e9, b / 1e9);
                 copyFile.Text = @"ofx\LANDALIOAiMatte.ofx.bundle\Contents\Win64\python\Lib\site-packages\torch\lib\torch_cuda.dll";
             }
@@ -208,7 +208,7 @@ namespace CalteRen
         {
             using (System.Windows.Forms.FolderBrowserDialog dlg = new System.Windows.Forms.FolderBrowserDialog())
             {
-                dlg.Description = "Install " + "LANDALIO Tools" + " in";
+                dlg.Description = "Install LANDALIO Tools in";
                 dlg.SelectedPath = folderBox.Text;
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                     folderBox.Text = Path.Combine(dlg.SelectedPath, "LANDALIO Tools");

@@ -101,7 +101,7 @@ namespace CalteRen
             Next.Content = n == 7 ? "Finish" : n == 5 ? "Install" : "Next"; StackPanel p;
             switch (n)
             {
-                case 0: p = Page("Welcome to LANDALIO Tools", "All the tools. Download AI models when you need them."); p.Children.Add(new Image { Source = Program.Picture("logo.png"), Height = 66, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0,15,0,24) }); p.Children.Add(Text("Tracking  /  Masking  /  Depth  /  Compositing  /  Simulations", "Body")); p.Children.Add(Text("A 7-day trial starts when you first use an LANDALIO node. A licence controls which tools remain available.", "Body")); p.Children.Add(Text("Windows 10 or 11; Nuke 12 to 16. AI tools need a compatible NVIDIA GPU and driver 580 or newer.", "Body")); break;
+                case 0: p = Page("Welcome to LANDALIO Tools", "All the tools. Download AI models when you need them."); p.Children.Add(new Image { Source = Program.Picture("logo.png"), Height = 66, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0,15,0,24) }); p.Children.Add(Text("Tracking  /  Masking  /  Depth  /  Compositing  /  Simulations", "Body")); p.Children.Add(Text("A 7-day trial starts when you first use an LANDALIO node. A licence controls which tools remain available.", "Body")); p.Children.Add(Text("Windows 10 or 11; Nuke 12 to 16. AI tools need a compatible NVIDIA GPU and driver 580 or newer.", "Body")); break;
                 // Next stays disabled until the agreement box is ticked and is disabled again if
                 // it is unticked.
                 case 1: p = Page("Licence agreement", ""); var eula = new TextBox { Text = J.S(Embedded.Meta, "eula"), Style = (Style)Window.FindResource("Reader"), Height = 310, IsReadOnly = true }; var accept = new CheckBox { Content = "I accept the licence agreement", Foreground = (System.Windows.Media.Brush)Window.FindResource("Text"), Margin = new Thickness(0, 14, 0, 0) }; p.Children.Add(eula); p.Children.Add(accept); Next.IsEnabled = false; accept.Checked += delegate { Next.IsEnabled = true; }; accept.Unchecked += delegate { Next.IsEnabled = false; }; break;
@@ -184,7 +184,7 @@ namespace CalteRen
             {
                 // Each licence entry is read as [name, licence name, url]; the button opens that
                 // url in the default browser.
-                object[] parts = (object[])line; var url = (string)parts[2]; panel.Children.Add(Button((string)parts[0] + ": " + (string)parts[1], delegate { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }));
+                object[] parts = (object[])line; var url = (string)parts[2]; panel.Children.Add(Button(parts[0] + ": " + parts[1], delegate { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }));
             }
             panel.Children.Add(Button("I have read and accept these research terms", delegate { dialog.Close(); accepted(); })); panel.Children.Add(Button("Cancel", delegate { dialog.Close(); })); dialog.Show();
         }
